@@ -1,0 +1,11 @@
+namespace RenbeLor.KioskApp.Models
+{
+    /// <summary>
+    /// Outcome reported back for an operation.
+    /// </summary>
+    public enum OperationResultTypes
+    {
+        Success,
+        Fail
+    }
+}
