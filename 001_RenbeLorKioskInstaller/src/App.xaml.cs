@@ -1,6 +1,9 @@
 using System;
+using System.Reactive.Concurrency;
 using System.Reactive.Subjects;
+using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
+using ReactiveUI;
 using Serilog;
 using Serilog.Core;
 using Serilog.Enrichers;
@@ -32,6 +35,9 @@ namespace RenbeLor.KioskInstaller
             // The logger must exist before anything else runs, because view models call
             // LoggerFactory.CreateLogger from their constructors.
             InitializeLogger();
+            // Without a WPF host package ReactiveUI schedules "main thread" work on the thread
+            // pool, so it is pointed at this application's dispatcher.
+            RxApp.MainThreadScheduler = new SynchronizationContextScheduler(new DispatcherSynchronizationContext(Dispatcher));
             logger.LogInformation("Application starting");
         }
 

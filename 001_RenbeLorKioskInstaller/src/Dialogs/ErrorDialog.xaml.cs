@@ -18,7 +18,7 @@ namespace RenbeLor.KioskInstaller.Dialogs
             InitializeComponent();
             DataContext = this;
 
-            CommandBindings.Add(new CommandBinding(ApplicationCommands.Close));
+            CommandBindings.Add(new CommandBinding(ApplicationCommands.Close, (sender, args) => Close()));
         }
 
         public string Message { get; private set; }

@@ -1,6 +1,8 @@
 using System;
+using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using ReactiveUI;
 using RenbeLor.KioskInstaller.Constants;
 using RenbeLor.KioskInstaller.Models;
 using RenbeLor.KioskInstaller.ViewModels;
@@ -25,6 +27,15 @@ namespace RenbeLor.KioskInstaller.Pages
             this.onNext = onNext;
             DataContext = installViewModel;
             InitializeComponent();
+
+            // The log stream replays every entry since startup, then each new one as it is written.
+            App.This.LogStream
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(line =>
+                {
+                    Log.AppendText(line + Environment.NewLine);
+                    Log.ScrollToEnd();
+                });
         }
 
         private void BackButton_OnClick(object sender, RoutedEventArgs e)

@@ -130,14 +130,15 @@ namespace RenbeLor.KioskInstaller.ViewModels
                     return u;
                 });
 
-            // Exceptions from the command are logged here, and ReactiveUI does not rethrow them to
-            // the default handler.
+            // Exceptions from the command are logged and shown here, and ReactiveUI does not
+            // rethrow them to the default handler.
             InstallCommand
                 .ThrownExceptions
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(x =>
                 {
                     logger.LogError(x, "General error while installing the Kiosk application");
+                    HandleError("General error while installing the Kiosk application", x);
                 });
 
             OpenLogCommand = ReactiveCommand.CreateFromTask(async (Unit u) =>

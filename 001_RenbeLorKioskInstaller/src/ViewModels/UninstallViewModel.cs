@@ -126,10 +126,8 @@ namespace RenbeLor.KioskInstaller.ViewModels
                 this.WhenAnyValue(x => x.LastInstallationStep)
                     .Subscribe(x =>
                     {
-                        // This passes the constructor argument captured by the closure, not the
-                        // LastInstallationStep property, so changing the property recomputes the
-                        // same list.
-                        CalculateSteps(lastInstallationStep);
+                        // Recomputes the list from the new LastInstallationStep value.
+                        CalculateSteps(x);
                     })
                     .DisposeWith(disposables);
             });
