@@ -77,6 +77,10 @@ namespace RenbeLor.KioskApp
             CreateKeyboardBlockers();
 
             InitializeComponent();
+            // Without a WPF host package ReactiveUI schedules "main thread" work on the thread
+            // pool, so it is pointed at this application's dispatcher.
+            RxApp.MainThreadScheduler = new SynchronizationContextScheduler(
+                new System.Windows.Threading.DispatcherSynchronizationContext(Dispatcher));
             InitializeApp();
             InitializeLogger();
             SetupProviders();
@@ -203,10 +207,10 @@ namespace RenbeLor.KioskApp
                             case "CloseApplication":
                                 logger.LogWarning("Received 'close application' message therefore closing it");
                                 SendMessageSafely(MessageWrapper.SuccessMessage(x.MessageId));
-                                // The success reply is sent before Shutdown because nothing runs
-                                // after the app exits.
+                                // The success reply is sent before Shutdown, and the handler ends
+                                // here, so it is sent once.
                                 Shutdown(99);
-                                break;
+                                return;
                         }
 
                         // Reached for every handled type; settings are applied only after the
@@ -243,11 +247,11 @@ namespace RenbeLor.KioskApp
             TaskScheduler.UnobservedTaskException += (s, e) => { e.SetObserved(); };
 
             AppDomain.CurrentDomain.UnhandledException +=
-                (s, e) => { logger?.LogError(e.ExceptionObject as Exception, Resources.Texts.UnhandledException); };
+                (s, e) => { logger?.LogError(e.ExceptionObject as Exception, KioskApp.Resources.Texts.UnhandledException); };
 
             System.Windows.Threading.Dispatcher.CurrentDispatcher.UnhandledException += (s, ex) =>
             {
-                logger?.LogError(ex.Exception, Resources.Texts.UnhandledException);
+                logger?.LogError(ex.Exception, KioskApp.Resources.Texts.UnhandledException);
                 // Marks UI-thread exceptions handled so the kiosk keeps running after logging
                 // them.
                 ex.Handled = true;

@@ -38,6 +38,21 @@ namespace RenbeLor.KioskApp
             viewModel.Activator.Activate();
             Loaded += MainWindow_Loaded;
             InitializeComponent();
+
+            // The window follows RunData.IsFullscreen; App sets it off and on again to re-fit the
+            // window after a display change.
+            viewModel.RunData.WhenAnyValue(x => x.IsFullscreen)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(SetFullscreen);
+        }
+
+        private void SetFullscreen(bool fullscreen)
+        {
+            WindowStyle = fullscreen ? WindowStyle.None : WindowStyle.SingleBorderWindow;
+            ResizeMode = fullscreen ? ResizeMode.NoResize : ResizeMode.CanResize;
+            // Restored first, so that maximizing again fits the window to the current display.
+            WindowState = WindowState.Normal;
+            WindowState = fullscreen ? WindowState.Maximized : WindowState.Normal;
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
@@ -66,7 +81,7 @@ namespace RenbeLor.KioskApp
             FocusOnMe(sender);
         }
 
-        private void MainWindow_Deactivated(object sender, EventArgs e)
+        private void MainWindow_Deactivated(object sender, System.EventArgs e)
         {
             FocusOnMe(sender);
         }
@@ -84,7 +99,7 @@ namespace RenbeLor.KioskApp
             window.Activate();
         }
 
-        protected override async void OnContentRendered(EventArgs e)
+        protected override async void OnContentRendered(System.EventArgs e)
         {
             base.OnContentRendered(e);
             

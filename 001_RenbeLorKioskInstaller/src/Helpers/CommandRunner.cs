@@ -120,7 +120,11 @@ namespace RenbeLor.KioskInstaller.Helpers
             try
             {
                 var initialSessionState = InitialSessionState.CreateDefault();
-                initialSessionState.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass;
+                // Execution policies exist on Windows only; elsewhere PowerShell refuses to set one.
+                if (OperatingSystem.IsWindows())
+                {
+                    initialSessionState.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass;
+                }
 
                 // Each config key becomes an environment variable of the same name, with the key
                 // reused as its description.

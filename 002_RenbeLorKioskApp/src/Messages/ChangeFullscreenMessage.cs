@@ -1,0 +1,7 @@
+namespace RenbeLor.KioskApp.Messages
+{
+    public class ChangeFullscreenMessage
+    {
+        public bool Fullscreen { get; set; }
+    }
+}
