@@ -1,5 +1,4 @@
 using System;
-using Newtonsoft.Json.Linq;
 using RenbeLor.KioskApp.Messages;
 
 namespace RenbeLor.KioskApp.Extensions
@@ -15,11 +14,9 @@ namespace RenbeLor.KioskApp.Extensions
         public static Uri ToUri(this string value, UriKind uriKind) => new Uri(value, uriKind);
 
         /// <summary>
-        /// A payload that is already a T is returned as it is; any other, such as the JSON of a
-        /// message type that DeserializePayload leaves untyped, is converted to T.
+        /// The payload as the typed message that MessageWrapper.DeserializePayload made of it.
         /// </summary>
-        public static T To<T>(this object payload) =>
-            payload is T typed ? typed : JToken.FromObject(payload).ToObject<T>();
+        public static T To<T>(this object payload) => (T) payload;
 
         public static T To<T>(this MessageWrapper message) => message.Payload.To<T>();
     }
