@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using RenbeLor.KioskApp.Constants;
@@ -100,6 +102,48 @@ namespace RenbeLorKiosk.Tests
             server = StartServer();
 
             Assert.Equal(Greeting, NextFromKiosk());
+        }
+
+        [Fact]
+        public void UnreachableServer_IsRetriedOnTheTimer_NotInALoop()
+        {
+            server.Dispose();
+            var counter = new ConnectAttemptCounter();
+            var runData = new RunData();
+            runData.InitializeUrls(serverUrl: prefix.Replace("http:", "ws:"));
+            using (var loggerFactory = LoggerFactory.Create(builder => builder.AddProvider(counter)))
+            {
+                var unreachable = new WebsocketProvider(loggerFactory, runData);
+                unreachable.Connect();
+                Thread.Sleep(TimeSpan.FromSeconds(3));
+                unreachable.Dispose();
+            }
+
+            // The first Connect and the timer's immediate retry; the next one is 15 seconds away.
+            Assert.InRange(counter.Attempts, 1, 3);
+        }
+
+        private class ConnectAttemptCounter : ILoggerProvider, ILogger
+        {
+            public int Attempts;
+
+            public ILogger CreateLogger(string categoryName) => this;
+
+            public IDisposable BeginScope<TState>(TState state) => null;
+
+            public bool IsEnabled(LogLevel logLevel) => true;
+
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+            {
+                if (formatter(state, exception).StartsWith("Connecting to websocket"))
+                {
+                    Interlocked.Increment(ref Attempts);
+                }
+            }
+
+            public void Dispose()
+            {
+            }
         }
     }
 }

@@ -116,8 +116,8 @@ namespace RenbeLor.KioskApp.Providers
             logger.LogWarning("Websocket closed, trying to reconnect");
             if (timerRunning == false)
             {
-                // The first reconnect runs at once, and then every 15 seconds until an open, a
-                // successful Connect or Dispose stops the timer.
+                // The first reconnect runs at once, and then every 15 seconds until the socket
+                // opens or Dispose stops the timer.
                 this.ReconnectTimer = new Timer(this.ReconnectedTimerElapsed, null, TimeSpan.FromSeconds(0),
                     TimeSpan.FromSeconds(15));
                 this.timerRunning = true;
@@ -158,9 +158,6 @@ namespace RenbeLor.KioskApp.Providers
                 {
                     websocket.Open();
                 }
-                // Clears the timer once Open has been called, whether or not the connection is
-                // later established.
-                this.ClearTimer();
             }
             catch (Exception ex)
             {
