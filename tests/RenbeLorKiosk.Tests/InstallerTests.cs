@@ -54,11 +54,15 @@ namespace RenbeLorKiosk.Tests
         [Theory]
         [InlineData("-c \"echo step done\"", ExecutionResult.Success)]
         [InlineData("-c \"echo step broke >&2\"", ExecutionResult.Error)]
-        public async Task CmdStep_FailsOnlyOnStandardError(string arguments, ExecutionResult expected)
+        [InlineData("-c \"echo step broke; exit 3\"", ExecutionResult.Error)]
+        [InlineData("-c \"yes step broke | head -c 200000 >&2\"", ExecutionResult.Error)]
+        public async Task CmdStep_FailsOnStandardErrorOrExitCode(string arguments, ExecutionResult expected)
         {
             var runner = new CommandRunner(loggerFactory, new Dictionary<string, string>());
 
-            var result = await runner.RunCmdAsync(Path.GetTempPath(), "/bin/sh", arguments);
+            // RunCmdAsync blocks its caller, so it runs on the pool to be timed out if it hangs.
+            var result = await Task.Run(() => runner.RunCmdAsync(Path.GetTempPath(), "/bin/sh", arguments))
+                .WaitAsync(TimeSpan.FromSeconds(30));
 
             Assert.Equal(expected, result);
             Assert.Contains(expected == ExecutionResult.Success ? "step done" : "step broke", LogText());

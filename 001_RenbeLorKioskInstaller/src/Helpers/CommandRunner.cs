@@ -57,7 +57,7 @@ namespace RenbeLor.KioskInstaller.Helpers
                 startInfo.Arguments = scriptArguments ?? "";
             }
 
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo = startInfo;
 
             ExecutionResult result = ExecutionResult.Success;
@@ -72,6 +72,9 @@ namespace RenbeLor.KioskInstaller.Helpers
                 logger.LogError("CMD error: " + e.ToString());
                 return Task.FromResult(result);
             }
+
+            // Standard error is read alongside, so a child that fills that pipe cannot block.
+            var runErrorTask = process.StandardError.ReadToEndAsync();
 
             // Output is drained while the process runs, polling every 250 ms.
             while (!process.HasExited)
@@ -96,16 +99,15 @@ namespace RenbeLor.KioskInstaller.Helpers
             }
 
             string output = process.StandardOutput.ReadToEnd();
-            string runError = process.StandardError.ReadToEnd();
+            string runError = runErrorTask.Result;
 
             if (!string.IsNullOrEmpty(output))
             {
                 logger.LogDebug(output);
             }
 
-            // Any text on standard error marks the run as failed. The exit code is never
-            // consulted.
-            if (!string.IsNullOrEmpty(runError))
+            // Any text on standard error or a non-zero exit code marks the run as failed.
+            if (!string.IsNullOrEmpty(runError) || process.ExitCode != 0)
             {
                 logger.LogDebug(runError);
                 result = ExecutionResult.Error;
@@ -176,12 +178,16 @@ namespace RenbeLor.KioskInstaller.Helpers
                 logger.LogCritical(e, "Could not run PowerShell script or create a runspace");
                 return ExecutionResult.Error;
             }
+            finally
+            {
+                runspace.Dispose();
+            }
         }
 
         private async Task<ExecutionResult> RunScriptAsync(string script, string scriptComment)
         {
             logger.LogDebug($"Running '{script}'\n{scriptComment}.\n\n");
-            PowerShell powerShellCommand = PowerShell.Create();
+            using PowerShell powerShellCommand = PowerShell.Create();
             // ScriptFile is added as script text, so a path in it runs as a command resolved from
             // the location set above.
             powerShellCommand.AddScript(script);

@@ -144,7 +144,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
             OpenLogCommand = ReactiveCommand.CreateFromTask(async (Unit u) =>
             {
                 // If the "logs" folder does not exist, GetFiles throws, and the error ends up in
-                // the command's ThrownExceptions.
+                // the command's ThrownExceptions, where it is logged.
                 var logFile = new DirectoryInfo("logs")
                     .GetFiles("*.log")
                     .OrderByDescending(x => x.CreationTimeUtc)
@@ -157,6 +157,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
 
                 return u;
             });
+            OpenLogCommand.ThrownExceptions.Subscribe(x => logger.LogError(x, "Could not open the log file"));
             
             CancelCommand = ReactiveCommand.Create<Unit, Unit>(
                 unit =>
@@ -229,9 +230,13 @@ namespace RenbeLor.KioskInstaller.ViewModels
                         foreach (var step in Steps)
                         {
                             // Cancellation is checked only between steps, so a step that is
-                            // already running finishes first.
+                            // already running finishes first. The step that was due next is
+                            // marked Fail, so the run ends as Fail.
                             if (ct.IsCancellationRequested)
-                                ct.ThrowIfCancellationRequested();
+                            {
+                                step.Install.InstallationResult = InstallationResult.Fail;
+                                break;
+                            }
 
                             try
                             {
@@ -267,17 +272,21 @@ namespace RenbeLor.KioskInstaller.ViewModels
                             catch (OperationCanceledException)
                             {
                                 // A step cancelled mid-run is marked Fail so that the overall
-                                // state becomes Fail. The loop then continues and throws at the
+                                // state becomes Fail. The loop then continues and stops at the
                                 // next check.
                                 if (step.Install.InstallationResult == InstallationResult.Running)
                                 {
                                     step.Install.InstallationResult = InstallationResult.Fail;
                                 }
                             }
+                            catch (Exception e)
+                            {
+                                logger.LogError(e, "Error while running " + step.Install.Name);
+                                step.Install.InstallationResult = InstallationResult.Fail;
+                                break;
+                            }
                         }
 
-                        // If cancellation escapes the loop, the task ends as cancelled and this
-                        // line never runs, so the state stays Running.
                         InstallationState = Steps.Any(x => x.Install.InstallationResult == InstallationResult.Fail)
                             ? InstallationResult.Fail
                             : InstallationResult.Success;

@@ -43,8 +43,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
             var installationUserControls = userControls[SetupTypes.Install];
             var uninstallationUserControls = userControls[SetupTypes.Uninstall];
             
-            // If the definition file is missing, this returns null, and the InstallViewModel
-            // constructor then fails when it reads definition.Steps.
+            // If the definition file is missing, this tells the user and ends the program.
             InstallDefinition = LoadInstallationSteps();
             
             var installViewModel = new InstallViewModel(
@@ -139,6 +138,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
             if (!configurationFile.Exists)
             {
                 MessageBox.Show($"Installation definition file: {installationDefinitionFile} does not exists");
+                System.Environment.Exit(1);
                 return null;
             }
 

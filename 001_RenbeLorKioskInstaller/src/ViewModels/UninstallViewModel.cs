@@ -71,7 +71,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
         /// When lastInstallationStep is given, only steps up to and including it are undone. It
         /// must be an element of definition.Steps, because matching uses Equals.
         /// </summary>
-        public UninstallViewModel(string workingDirectory, InstallDefinition definition, InstallationStep lastInstallationStep = null) : base(typeof(InstallViewModel))
+        public UninstallViewModel(string workingDirectory, InstallDefinition definition, InstallationStep lastInstallationStep = null) : base(typeof(UninstallViewModel))
         {
             this.workingDirectory = workingDirectory;
             InstallDefinition = definition;
@@ -92,6 +92,8 @@ namespace RenbeLor.KioskInstaller.ViewModels
 
                     return u;
                 }, outputScheduler: null);
+            // A missing "logs" folder makes GetFiles throw; the error is logged here.
+            OpenLogCommand.ThrownExceptions.Subscribe(x => logger.LogError(x, "Could not open the log file"));
 
             // Enabled only while InstallationState is Running. CancellationTokenSource is null
             // until StartUninstallation has run, so the command must not fire before that.
@@ -191,11 +193,12 @@ namespace RenbeLor.KioskInstaller.ViewModels
 
                 foreach (var step in Steps)
                 {
-                    // Cancellation is only checked between steps. Throwing here faults the task
-                    // with the overall state still Running.
+                    // Cancellation is only checked between steps. The step that was due next is
+                    // marked Fail, so the run ends as Fail.
                     if (ct.IsCancellationRequested)
                     {
-                        ct.ThrowIfCancellationRequested();
+                        step.Uninstall.InstallationResult = InstallationResult.Fail;
+                        break;
                     }
 
                     try
@@ -229,6 +232,11 @@ namespace RenbeLor.KioskInstaller.ViewModels
                         {
                             step.Uninstall.InstallationResult = InstallationResult.Fail;
                         }
+                    }
+                    catch (Exception e)
+                    {
+                        logger.LogError(e, "Error while running " + step.Uninstall.Name);
+                        step.Uninstall.InstallationResult = InstallationResult.Fail;
                     }
                 }
 
