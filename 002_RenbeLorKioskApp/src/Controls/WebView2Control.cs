@@ -220,9 +220,9 @@ namespace RenbeLor.KioskApp.Controls
             logger.LogWarning(
                 "Page: {pageUrl} is trying to open new window: {newWindowUrl}, user initiated: {userInitiated}",
                 Browser.Source, e.Uri, e.IsUserInitiated);
-            // The request is redirected into this same CoreWebView2, so pages never open a
-            // separate window.
-            e.NewWindow = (CoreWebView2) sender;
+            // The target is opened in this same CoreWebView2, so pages never open a separate
+            // window.
+            ((CoreWebView2) sender).Navigate(e.Uri);
             e.Handled = true;
         }
 

@@ -140,6 +140,7 @@ public class MainViewModel : BaseViewModel
 	public MainViewModel(AppSettings appSettings) : base(typeof(MainViewModel))
 	{
 		AppSettings = appSettings;
+		InitialCommand = ReactiveCommand.CreateFromTask(RecreateWebViewControl);
 		
 		PrimaryRefreshCommand = ReactiveCommand.CreateFromTask<Unit, Unit>(async u =>
 		{
@@ -226,6 +227,8 @@ public class MainViewModel : BaseViewModel
                 .Where(x => x.Payload is IBrowserBasedMessage message && message.Browser == BrowserTypes.Primary)
                 .CombineLatest(PrimaryBrowserInitialized)
                 .Where(x => x.Item2)
+                // A message is handled once, not again when the browser initializes anew.
+                .DistinctUntilChanged(x => x.Item1)
                 .Select(x => new { Control = PrimaryBrowser, Payload = x.Item1 })
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(async x =>
@@ -241,6 +244,7 @@ public class MainViewModel : BaseViewModel
                 .Where(x => x.Payload is IBrowserBasedMessage message && message.Browser == BrowserTypes.Secondary)
                 .CombineLatest(SecondaryBrowserInitialized)
                 .Where(x => x.Item2)
+                .DistinctUntilChanged(x => x.Item1)
                 .Select(x => new { Control = SecondaryBrowser, Payload = x.Item1 })
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(async x =>
