@@ -54,7 +54,7 @@ namespace RenbeLor.KioskInstaller.Helpers
 
             if (!string.IsNullOrEmpty(scriptArguments))
             {
-                startInfo.Arguments = scriptArguments ?? "";
+                startInfo.Arguments = scriptArguments;
             }
 
             using Process process = new Process();
@@ -142,8 +142,6 @@ namespace RenbeLor.KioskInstaller.Helpers
                 return ExecutionResult.Error;
             }
 
-            _ = step.RunAs;
-
             try
             {
                 runspace.Open();
@@ -229,9 +227,9 @@ namespace RenbeLor.KioskInstaller.Helpers
 
             try
             {
-                var PSOutput = await powerShellCommand.InvokeAsync();
+                var psOutput = await powerShellCommand.InvokeAsync();
 
-                foreach (var outputItem in PSOutput)
+                foreach (var outputItem in psOutput)
                 {
                     logger.LogDebug(outputItem.ToString());
                 }

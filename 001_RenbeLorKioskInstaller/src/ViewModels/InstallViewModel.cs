@@ -245,24 +245,24 @@ namespace RenbeLor.KioskInstaller.ViewModels
                                 switch (step.Install.Runner)
                                 {
                                     case Runners.Powershell:
-                                        var exitCode = await commandRunner.RunCommand(workingDirectory, step.Install);
-                                        step.Install.InstallationResult = exitCode == ExecutionResult.Success
-                                            ? Constants.InstallationResult.Success
-                                            : Constants.InstallationResult.Fail;
+                                        var powershellResult = await commandRunner.RunCommand(workingDirectory, step.Install);
+                                        step.Install.InstallationResult = powershellResult == ExecutionResult.Success
+                                            ? InstallationResult.Success
+                                            : InstallationResult.Fail;
                                         break;
                                     case Runners.Cmd:
                                         var cmdResult = await commandRunner.RunCmdAsync(workingDirectory,
                                             step.Install.ScriptFile,
                                             step.Install.Arguments);
                                         step.Install.InstallationResult = cmdResult == ExecutionResult.Success
-                                            ? Constants.InstallationResult.Success
-                                            : Constants.InstallationResult.Fail;
+                                            ? InstallationResult.Success
+                                            : InstallationResult.Fail;
                                         break;
                                     default:
                                         throw new ArgumentOutOfRangeException();
                                 }
 
-                                if (step.Install.InstallationResult == Constants.InstallationResult.Fail)
+                                if (step.Install.InstallationResult == InstallationResult.Fail)
                                 {
                                     // The first failing step stops the loop, and the remaining
                                     // steps stay NotExecuted.

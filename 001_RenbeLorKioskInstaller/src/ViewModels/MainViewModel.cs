@@ -17,7 +17,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
         private string currentPage;
         private UserControl currentControl;
 
-        private readonly UninstallViewModel UninstallViewModel;
+        private readonly UninstallViewModel uninstallViewModel;
         
         public string CurrentPage
         {
@@ -85,7 +85,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
                 )
             );
 
-            UninstallViewModel = new UninstallViewModel(
+            uninstallViewModel = new UninstallViewModel(
                 "content",
                 InstallDefinition,
                 null
@@ -96,7 +96,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
                 new UninstallPage(
                     MoveToPrevPage,
                     MoveToNextPage,
-                    UninstallViewModel
+                    uninstallViewModel
                 )
             );
             
@@ -105,7 +105,7 @@ namespace RenbeLor.KioskInstaller.ViewModels
                 new UninstallGoodbyePage(
                     MoveToPrevPage,
                     MoveToNextPage,
-                    UninstallViewModel
+                    uninstallViewModel
                 )
             );
 
@@ -188,9 +188,9 @@ namespace RenbeLor.KioskInstaller.ViewModels
             App.This.SetupType = SetupTypes.Uninstall;
             // The last step is set before the uninstall starts, so the uninstall view model can
             // read it on its first run.
-            UninstallViewModel.LastInstallationStep = lastInstallationStep;
+            uninstallViewModel.LastInstallationStep = lastInstallationStep;
             CurrentControl = userControls[App.This.SetupType].First();
-            UninstallViewModel.StartUninstallation();
+            uninstallViewModel.StartUninstallation();
         }
     }
 }

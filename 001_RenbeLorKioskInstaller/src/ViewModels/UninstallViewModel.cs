@@ -208,8 +208,8 @@ namespace RenbeLor.KioskInstaller.ViewModels
                         switch (step.Uninstall.Runner)
                         {
                             case Runners.Powershell:
-                                var exitCode = await commandRunner.RunCommand(workingDirectory, step.Uninstall);
-                                step.Uninstall.InstallationResult = exitCode == ExecutionResult.Success
+                                var powershellResult = await commandRunner.RunCommand(workingDirectory, step.Uninstall);
+                                step.Uninstall.InstallationResult = powershellResult == ExecutionResult.Success
                                     ? InstallationResult.Success
                                     : InstallationResult.Fail;
                                 break;
