@@ -13,9 +13,9 @@ namespace RenbeLor.KioskApp.Providers
 
         protected ILoggerFactory LoggerFactory { get; set; }
 
-        protected BaseProvider(ILoggerFactory loggerFactory, Type viewModelType)
+        protected BaseProvider(ILoggerFactory loggerFactory, Type providerType)
         {
-            log = loggerFactory.CreateLogger(viewModelType);
+            log = loggerFactory.CreateLogger(providerType);
         }
 
         /// <summary>
@@ -73,22 +73,21 @@ namespace RenbeLor.KioskApp.Providers
                 switch (exceptionValue)
                 {
                     case 1:
-                        var exceptionMessage = (WebException)e;
                         var message = $"Method: {memberName} caused an web exception while communicating with server for the {i + 1} try";
                         if (eventId.IsNotNull())
                         {
-                            log.LogDebug(eventId.Value, exceptionMessage, message );    
+                            log.LogDebug(eventId.Value, e, message);    
                         }
                         else
                         {
-                            log.LogDebug(exceptionMessage, message );
+                            log.LogDebug(e, message);
                         }
                         
 
                         // The delay grows linearly: for example, with delay 300 the pauses are
                         // 300, 600 and 900 ms. The pause also follows the last failed try, just
                         // before the throw.
-                        await Task.Delay(((i + 1) * delay));
+                        await Task.Delay((i + 1) * delay);
                         break;
                 }
 

@@ -32,9 +32,7 @@ namespace RenbeLor.KioskApp.Providers
                 {
                     // If the file contents deserialize to null (for example, a file holding just
                     // "null"), null is returned as is and no defaults are written.
-                    var settings = (AppSettings)JsonConvert.DeserializeObject(File.ReadAllText(runData.SettingsFile), type: typeof(AppSettings));
-
-                    return settings;
+                    return JsonConvert.DeserializeObject<AppSettings>(File.ReadAllText(runData.SettingsFile));
                 } 
                 catch (Exception ex)
                 {

@@ -24,7 +24,7 @@ namespace RenbeLor.KioskApp.Providers
 
         public Uri BaseUri { get; }
 
-        private Timer ReconnectTimer;
+        private Timer reconnectTimer;
         private WebSocket websocket;
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace RenbeLor.KioskApp.Providers
         /// The old handlers are detached before Dispose, so events raised by the disposed socket
         /// cannot reach this provider.
         /// </summary>
-        private void recreateWebsocket()
+        private void RecreateWebsocket()
         {
             UnregisterEventHandlers(); 
             websocket.Dispose();
@@ -86,9 +86,9 @@ namespace RenbeLor.KioskApp.Providers
             this.Connect();
         }
 
-        private void ReconnectedTimerElapsed(object state)
+        private void ReconnectTimerElapsed(object state)
         {
-            recreateWebsocket();
+            RecreateWebsocket();
         }
 
         private void Websocket_MessageReceived(object sender, MessageReceivedEventArgs e)
@@ -118,7 +118,7 @@ namespace RenbeLor.KioskApp.Providers
             {
                 // The first reconnect runs at once, and then every 15 seconds until the socket
                 // opens or Dispose stops the timer.
-                this.ReconnectTimer = new Timer(this.ReconnectedTimerElapsed, null, TimeSpan.FromSeconds(0),
+                this.reconnectTimer = new Timer(this.ReconnectTimerElapsed, null, TimeSpan.FromSeconds(0),
                     TimeSpan.FromSeconds(15));
                 this.timerRunning = true;
             }
@@ -133,7 +133,7 @@ namespace RenbeLor.KioskApp.Providers
         {
             // Sends a plain text greeting, not a MessageWrapper.
             websocket.Send("Websocket connection open");
-            if (this.ReconnectTimer != null)
+            if (this.reconnectTimer != null)
             {
                 ClearTimer();
             }
@@ -141,8 +141,8 @@ namespace RenbeLor.KioskApp.Providers
 
         private void ClearTimer()
         {
-            ReconnectTimer?.Dispose();
-            ReconnectTimer = null;
+            reconnectTimer?.Dispose();
+            reconnectTimer = null;
             this.timerRunning = false;
         }
 
@@ -201,7 +201,7 @@ namespace RenbeLor.KioskApp.Providers
         public void Dispose()
         {
             UnregisterEventHandlers();
-            this.ReconnectTimer?.Dispose();
+            this.reconnectTimer?.Dispose();
             websocket?.Dispose();
         }
     }
