@@ -173,8 +173,8 @@ namespace RenbeLor.KioskApp
                         switch (messageType)
                         {
                             case "ChangeFullscreen":
-                                var settingsMessage = x.Payload.To<ChangeFullscreenMessage>();
-                                RunData.IsFullscreen = settingsMessage.Fullscreen;
+                                var fullscreenMessage = x.Payload.To<ChangeFullscreenMessage>();
+                                RunData.IsFullscreen = fullscreenMessage.Fullscreen;
 
                                 break;
                             case "KeysBlocking":

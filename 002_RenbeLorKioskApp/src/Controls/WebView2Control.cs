@@ -22,7 +22,7 @@ namespace RenbeLor.KioskApp.Controls
         private readonly RunData runData;
         private readonly string chromiumArgs;
         private readonly BrowserTypes browserType;
-        private bool initialyLoaded;
+        private bool initiallyLoaded;
         private ILogger logger;
         private readonly IDisposable initWebview;
         private readonly IDisposable repeatNavigationSub;

@@ -18,8 +18,8 @@ namespace RenbeLor.KioskApp.ViewModels;
 
 public class MainViewModel : BaseViewModel
 {
-	private IObservable<bool> PrimaryBrowserInitialized;
-	private IObservable<bool> SecondaryBrowserInitialized;
+	private IObservable<bool> primaryBrowserInitialized;
+	private IObservable<bool> secondaryBrowserInitialized;
 
 	private CompositeDisposable primaryBrowserDisposables = new CompositeDisposable();
 	private CompositeDisposable secondaryBrowserDisposables = new CompositeDisposable();
@@ -150,13 +150,13 @@ public class MainViewModel : BaseViewModel
 		
 		this.WhenActivated((disposables) =>
 		{
-			PrimaryBrowserInitialized = this.WhenAnyValue(x => x.PrimaryBrowser, x => x.PrimaryBrowser.Initialized)
+			primaryBrowserInitialized = this.WhenAnyValue(x => x.PrimaryBrowser, x => x.PrimaryBrowser.Initialized)
                 .Select(x => x.Item1.IsNotNull() && x.Item1.Browser.IsNotNull() && x.Item2);
             
-            SecondaryBrowserInitialized = this.WhenAnyValue(x => x.SecondaryBrowser, x => x.SecondaryBrowser.Initialized)
+            secondaryBrowserInitialized = this.WhenAnyValue(x => x.SecondaryBrowser, x => x.SecondaryBrowser.Initialized)
                 .Select(x => x.Item1.IsNotNull() && x.Item1.Browser.IsNotNull() && x.Item2);
 
-            PrimaryBrowserInitialized
+            primaryBrowserInitialized
 	            .Where(x => x)
                 .Subscribe(x =>
                 {
@@ -183,7 +183,6 @@ public class MainViewModel : BaseViewModel
                 .DisposeWith(disposables);
 
             ThisApp.IncomingMessage.Where(x => x.IsNotNull() && x.MessageType.Equals(MessageTypes.SwitchToBrowser))
-                .Select(x => x)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(async x =>
                 {
@@ -225,7 +224,7 @@ public class MainViewModel : BaseViewModel
             string[] unsafeTypes = {MessageTypes.RefreshBrowser};
             ThisApp.IncomingMessage.Where(x => x.IsNotNull() && unsafeTypes.Contains(x.MessageType))
                 .Where(x => x.Payload is IBrowserBasedMessage message && message.Browser == BrowserTypes.Primary)
-                .CombineLatest(PrimaryBrowserInitialized)
+                .CombineLatest(primaryBrowserInitialized)
                 .Where(x => x.Item2)
                 // A message is handled once, not again when the browser initializes anew.
                 .DistinctUntilChanged(x => x.Item1)
@@ -242,7 +241,7 @@ public class MainViewModel : BaseViewModel
             
             ThisApp.IncomingMessage.Where(x => x.IsNotNull() && unsafeTypes.Contains(x.MessageType))
                 .Where(x => x.Payload is IBrowserBasedMessage message && message.Browser == BrowserTypes.Secondary)
-                .CombineLatest(SecondaryBrowserInitialized)
+                .CombineLatest(secondaryBrowserInitialized)
                 .Where(x => x.Item2)
                 .DistinctUntilChanged(x => x.Item1)
                 .Select(x => new { Control = SecondaryBrowser, Payload = x.Item1 })
