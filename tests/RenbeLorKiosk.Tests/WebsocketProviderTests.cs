@@ -2,11 +2,13 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
+using RenbeLor.KioskInstaller.Loggers;
 using RenbeLor.KioskApp.Constants;
 using RenbeLor.KioskApp.Helpers;
 using RenbeLor.KioskApp.Messages;
@@ -108,10 +110,13 @@ namespace RenbeLorKiosk.Tests
         public void UnreachableServer_IsRetriedOnTheTimer_NotInALoop()
         {
             server.Dispose();
-            var counter = new ConnectAttemptCounter();
+            var attempts = 0;
+            var log = new Subject<string>();
+            log.Subscribe(line => { if (line.StartsWith("Connecting to websocket")) Interlocked.Increment(ref attempts); });
             var runData = new RunData();
             runData.InitializeUrls(serverUrl: prefix.Replace("http:", "ws:"));
-            using (var loggerFactory = LoggerFactory.Create(builder => builder.AddProvider(counter)))
+            using (var loggerFactory = LoggerFactory.Create(builder =>
+                       builder.AddProvider(new StreamLoggerProvider(new StreamLoggerConfig { MinLogLevel = LogLevel.Trace, Stream = log }))))
             {
                 var unreachable = new WebsocketProvider(loggerFactory, runData);
                 unreachable.Connect();
@@ -120,30 +125,7 @@ namespace RenbeLorKiosk.Tests
             }
 
             // The first Connect and the timer's immediate retry; the next one is 15 seconds away.
-            Assert.InRange(counter.Attempts, 1, 3);
-        }
-
-        private class ConnectAttemptCounter : ILoggerProvider, ILogger
-        {
-            public int Attempts;
-
-            public ILogger CreateLogger(string categoryName) => this;
-
-            public IDisposable BeginScope<TState>(TState state) => null;
-
-            public bool IsEnabled(LogLevel logLevel) => true;
-
-            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
-            {
-                if (formatter(state, exception).StartsWith("Connecting to websocket"))
-                {
-                    Interlocked.Increment(ref Attempts);
-                }
-            }
-
-            public void Dispose()
-            {
-            }
+            Assert.InRange(attempts, 1, 3);
         }
     }
 }
